@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ValraVan.HLSMediaSource;
-using Microsoft.Simulated;
+using System.Text;
 using ValraVan.Utilities;
 
 namespace Mpeg2Codecs

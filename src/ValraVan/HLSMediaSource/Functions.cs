@@ -2,9 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Runtime.Serialization.Json;
-using System.Windows.Browser;
-using System.Windows.Media.Animation;
-using System.Windows.Controls;
 using System.Windows;
 
 namespace ValraVan.HLSMediaSource {
@@ -31,6 +28,7 @@ namespace ValraVan.HLSMediaSource {
                 sbB2.Append(byteAsHex(Buffer[i + offset]));
                 sbB2.Append(",");
             }
+            System.Diagnostics.Debug.WriteLine(sbB2.ToString());
 
         }
 

@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using System.Runtime.Serialization.Json;
-using System.Windows.Browser;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Controls;
 
 namespace ValraVan.HLSMediaSource {
     public class GlobalSettings {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ValraVan.Utilities;
 
 namespace ValraVan.HLSMediaSource
 {

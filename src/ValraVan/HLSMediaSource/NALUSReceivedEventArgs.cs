@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.Serialization.Json;
-using System.Windows.Browser;
-using System.Windows.Media.Animation;
-using System.Windows.Controls;
 using System.Collections.Generic;
 
 

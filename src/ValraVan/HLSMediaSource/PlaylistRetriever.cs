@@ -1,9 +1,6 @@
 using System;
 using System.Net;
 using System.Runtime.Serialization.Json;
-using System.Windows.Browser;
-using System.Windows.Media.Animation;
-using System.Windows.Controls;
 using System.Windows;
 
 namespace ValraVan.HLSMediaSource {
