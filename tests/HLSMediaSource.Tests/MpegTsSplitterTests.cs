@@ -195,12 +195,8 @@ namespace HLSMediaSource.Tests
             var packets = Packets(Sample);
             packets.Insert(20, new byte[100]);
             var trace = new TraceCapture();
-
-            Demuxed demuxed;
-            using (trace)
-            {
-                demuxed = DemuxAll(packets.SelectMany(p => p).ToArray());
-            }
+            var demuxed = DemuxAll(packets.SelectMany(p => p).ToArray());
+            trace.Dispose();
 
             Assert.Equal(reference.Payloads[VideoId].Last(), demuxed.Payloads[VideoId].Last());
             Assert.Equal(reference.Payloads[AudioId].Last(), demuxed.Payloads[AudioId].Last());
