@@ -42,6 +42,7 @@ namespace Mpeg2Codecs
         long bytesWithoutPacket;
         int patVersion = -1;
         int programToDemux;
+        bool sourceEnded;
 
         public MpegTsSplitter(ISource source, int program)
         {
@@ -95,7 +96,7 @@ namespace Mpeg2Codecs
 
                     if (pmtInfo != null)
                     {
-                        programDict.Add(pmtInfo.ProgramNumber, null);
+                        programDict[pmtInfo.ProgramNumber] = null;
                     }
                 }
 
@@ -204,7 +205,12 @@ namespace Mpeg2Codecs
                             {
                                 if (source.IsFixedLength)
                                 {
-                                    return DemuxStatus.End;
+                                    if (bytesLeft < packetSize)
+                                    {
+                                        return DemuxStatus.End;
+                                    }
+
+                                    sourceEnded = true;     // the last whole packets have no packets after them
                                 }
 
                                 else
@@ -232,6 +238,7 @@ namespace Mpeg2Codecs
             if (seeker != null && seeker.SeekOffset(position - seeker.Position))
             {
                 demuxStatus = DemuxBufferStatus.Complete;
+                sourceEnded = false;
                 ClearPacketState();
                 return true;
             }
@@ -297,12 +304,12 @@ namespace Mpeg2Codecs
 
             while (bytesLeft > 0)
             {
-                if (bytesLeft < (packetSize * 2 + 1))
+                if (bytesLeft < (packetSize * 2 + 1) && !(sourceEnded && bytesLeft >= packetSize))
                 {
                     return DemuxBufferStatus.PartialPacket;
                 }
 
-                if (buffer[bufferOffset] != TransportStreamPacketId || buffer[bufferOffset + packetSize] != TransportStreamPacketId || buffer[bufferOffset + 2 * packetSize] != TransportStreamPacketId)
+                if (buffer[bufferOffset] != TransportStreamPacketId || (bytesLeft > packetSize && buffer[bufferOffset + packetSize] != TransportStreamPacketId) || (bytesLeft > 2 * packetSize && buffer[bufferOffset + 2 * packetSize] != TransportStreamPacketId))
                 {
                     tracer.WriteLine(resyncErrorTraceType, "Invalid Bytes at {0:x}", BufferPosition);
                     return DemuxBufferStatus.InvalidBytes;

@@ -149,8 +149,8 @@ namespace HLSMediaSource.Tests
             Assert.All(demuxed.Payloads[VideoId], p => Assert.Equal(new byte[] { 0, 0, 0, 1, 9 }, p.Take(5)));
             Assert.Equal(new[] { 133200 / 90f, 126000 / 90f }, demuxed.Timestamps[VideoId][0]);
 
-            // Bounded audio PES: whole ADTS frames that fill the payload exactly.
-            Assert.NotEmpty(demuxed.Payloads[AudioId]);
+            // Bounded audio PES, the last one ending in the last two packets: whole ADTS frames that fill the payload exactly.
+            Assert.Equal(Packets(Sample).Count(p => Pid(p) == AudioPid && IsPayloadStart(p)), demuxed.Payloads[AudioId].Count);
             Assert.All(demuxed.Payloads[AudioId], p =>
             {
                 int frame = 0;

@@ -17,6 +17,7 @@ namespace ValraVan.HLSMediaSource {
             var info = Application.GetResourceStream(uri);
             buffer = new Byte[info.Stream.Length];
             info.Stream.Read(buffer, 0, (int)info.Stream.Length);
+            info.Stream.Dispose();
             return buffer;
         }
 
