@@ -10,7 +10,7 @@ namespace Mpeg2Codecs
 {
     public class MpegTsSplitter : IDeMuxer, IDisposable
     {
-        static TraceCrm tracer = new TraceCrm((MethodBase.GetCurrentMethod().ReflectedType), TraceType.Warning);
+        static TraceCrm tracer = new TraceCrm(MethodBase.GetCurrentMethod().ReflectedType, TraceType.Warning);
 
         private const int DefaultReadBufferLength = 100000;
         private const int DefaultPacketReadBufferMultiplier = 10;
@@ -467,7 +467,7 @@ namespace Mpeg2Codecs
 
         private ProcessPacketStatus PsiPacketHandler(PIDInfo info, int payloadOffset, int bytesLeft, Discontinuity discontinuity, Payload payloadStart)
         {
-            long packetPosition = BufferPosition - (long)bufferOffset + (long)payloadOffset;
+            long packetPosition = BufferPosition - bufferOffset + payloadOffset;
 
             PSI_PIDInfo psiInfo = info as PSI_PIDInfo;
 
@@ -571,7 +571,7 @@ namespace Mpeg2Codecs
 
         private ProcessPacketStatus NetworkPacketHandler(PIDInfo info, int payloadOffset, int bytesLeft, Discontinuity discontinuity, Payload payloadStart)
         {
-            long packetPosition = BufferPosition - (long)bufferOffset + (long)payloadOffset;
+            long packetPosition = BufferPosition - bufferOffset + payloadOffset;
 
             tracer.WriteLine(TraceType.Information, "Network Packet found at {0:x}", packetPosition);
 
@@ -766,8 +766,8 @@ namespace Mpeg2Codecs
 
             if ((flags2 & 0x80) != 0)
             {
-                long pts = ((long)(streamInfo.Data[3] & 0x0eL) << 29) | (long)(streamInfo.Data[4] << 22) | ((long)(streamInfo.Data[5] & 0xfeL) << 14) | (long)(streamInfo.Data[6] << 7) | (long)(streamInfo.Data[7] >> 1);
-                float ptsFloat = (Convert.ToSingle(pts) / 90.0f);
+                long pts = ((streamInfo.Data[3] & 0x0eL) << 29) | (long)(streamInfo.Data[4] << 22) | ((streamInfo.Data[5] & 0xfeL) << 14) | (long)(streamInfo.Data[6] << 7) | (long)(streamInfo.Data[7] >> 1);
+                float ptsFloat = Convert.ToSingle(pts) / 90.0f;
 
                 if (ptsFloat != streamInfo.Stream.Pts && streamInfo.Stream.StreamType == StreamType.Audio && streamInfo.Stream.IsConnected)
                 {
@@ -784,8 +784,8 @@ namespace Mpeg2Codecs
 
                 if ((flags2 & 0x40) != 0)
                 {
-                    long dts = ((long)(streamInfo.Data[8] & 0x0eL) << 29) | (long)(streamInfo.Data[9] << 22) | ((long)(streamInfo.Data[10] & 0xfeL) << 14) | (long)(streamInfo.Data[11] << 7) | (long)(streamInfo.Data[12] >> 1);
-                    float dtsFloat = (Convert.ToSingle(dts) / 90.0f);
+                    long dts = ((streamInfo.Data[8] & 0x0eL) << 29) | (long)(streamInfo.Data[9] << 22) | ((streamInfo.Data[10] & 0xfeL) << 14) | (long)(streamInfo.Data[11] << 7) | (long)(streamInfo.Data[12] >> 1);
+                    float dtsFloat = Convert.ToSingle(dts) / 90.0f;
 
                     streamInfo.Stream.Dts = dtsFloat;
                     streamInfo.Stream.IsDtsNew = true;
@@ -944,13 +944,8 @@ namespace Mpeg2Codecs
 
                     int streamType = data[offset];
                     int streamPID = ((data[offset + 1] & 0x1f) << 8) + data[offset + 2];
-                    byte b1 = data[offset + 3];
-                    byte b2 = data[offset + 4];
 
-                    int esInfoPrefix1 = b1 & 0x04;
-                    int esInfoPrefix2 = esInfoPrefix1 << 8;
-
-                    int esInfoPrefix = esInfoPrefix2 + b2;
+                    int esInfoPrefix = ((data[offset + 3] & 0x04) << 8) + data[offset + 4];
                     tracer.WriteLine(TraceType.Information, esInfoPrefix.ToString());
 
                     int esInfoLength = ((data[offset + 3] & 0x0f) << 8) + data[offset + 4];
@@ -1005,8 +1000,7 @@ namespace Mpeg2Codecs
                                 case 0x0a:
                                     if (tagLength >= 3)
                                     {
-                                        ASCIIEncoding aeEncoding = new ASCIIEncoding();
-                                        programMapEntry.Lang = aeEncoding.GetString(data, tagOffset, 3);
+                                        programMapEntry.Lang = Encoding.ASCII.GetString(data, tagOffset, 3);
                                     }
                                     break;
                             }
