@@ -759,7 +759,7 @@ namespace Mpeg2Codecs
             // Ignore all but PTS and DTS bits
             int flags2 = streamInfo.Data[1] & 0xc0;
 
-            int headerLengthExcluding9 = 3 + streamInfo.Data[2];
+            int headerLength = 3 + streamInfo.Data[2];
 
             streamInfo.Stream.IsPtsNew = false;
             streamInfo.Stream.IsDtsNew = false;
@@ -801,7 +801,7 @@ namespace Mpeg2Codecs
 
             tracer.WriteLine(TraceType.Information, "Complete PES found on pid {0} length {1} PTS {2}", streamInfo.PID, streamInfo.DataReceived, streamInfo.Stream.Pts);
 
-            DecoderStatus decoderStatus = HandleStreamBytes(streamInfo.Stream, streamInfo.Data, headerLengthExcluding9, streamInfo.DataReceived - headerLengthExcluding9, BufferPosition);
+            DecoderStatus decoderStatus = HandleStreamBytes(streamInfo.Stream, streamInfo.Data, headerLength, streamInfo.DataReceived - headerLength, BufferPosition);
 
             if (decoderStatus == DecoderStatus.OutputFull)
             {
