@@ -22,14 +22,13 @@ namespace ValraVan.HLSMediaSource {
         }
 
         public static void writeBufferInfoToDebug(Byte[] Buffer, int offset, int count) {
-            StringBuilder sbB1 = new StringBuilder(),
-                sbB2 = new StringBuilder();
+            StringBuilder hexLine = new StringBuilder();
             // The caller must keep offset + count within the buffer.
             for (int i = 0; i < count; i++) {
-                sbB2.Append(byteAsHex(Buffer[i + offset]));
-                sbB2.Append(",");
+                hexLine.Append(byteAsHex(Buffer[i + offset]));
+                hexLine.Append(",");
             }
-            System.Diagnostics.Debug.WriteLine(sbB2.ToString());
+            System.Diagnostics.Debug.WriteLine(hexLine.ToString());
 
         }
 

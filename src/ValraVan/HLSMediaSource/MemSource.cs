@@ -10,7 +10,7 @@ namespace ValraVan.HLSMediaSource
 
         public MemSource(byte[] TSData) 
         {
-            tracer.WriteLine(TraceType.Information, "Opening mem stream of length {0}", TSData.Length.ToString());
+            tracer.WriteLine(TraceType.Information, "Opening mem stream of length {0}", TSData.Length);
             data = TSData;
             memStream = new MemoryStream(TSData);
             // Length is cached once, because a stream built over a fixed array cannot grow.
