@@ -949,10 +949,9 @@ namespace Mpeg2Codecs
                     tracer.WriteLine(TraceType.Information, esInfoPrefix.ToString());
 
                     int esInfoLength = ((data[offset + 3] & 0x0f) << 8) + data[offset + 4];
-                    Stream_PIDInfo streamInfo = null;
 
                     tracer.WriteLine(TraceType.Information, "Program {0} Stream {1} Type {2:x} mapped", pmtInfo.ProgramNumber, streamPID, streamType);
-                    streamInfo = new Stream_PIDInfo(streamPID, StreamPacketHandler, pmtInfo.ProgramNumber, streamType);
+                    Stream_PIDInfo streamInfo = new Stream_PIDInfo(streamPID, StreamPacketHandler, pmtInfo.ProgramNumber, streamType);
 
                     if (!pidList.ContainsKey(streamPID))
                     {
